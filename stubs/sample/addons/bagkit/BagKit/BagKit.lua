@@ -1,0 +1,2 @@
+-- Stand-in add-on: bags.
+print("BagKit")

@@ -1,0 +1,2 @@
+-- Stand-in add-on: bag options.
+print("BagKit_Options")
