@@ -44,7 +44,7 @@ namespace BrabeRex.Lite
         /// </summary>
         public async Task<bool> Prepare(CancellationToken token, Action<string> progress)
         {
-            string manifest; using (var reader = new CdnReader()) manifest = await reader.ReadAsync("https://launcher.braberex.example/lite/latest.json", 64 * 1024, token);
+            string manifest; using (var reader = new CdnReader()) manifest = await reader.ReadAsync("https://launcher.example/lite/latest.json", 64 * 1024, token);
             var release = LiteRelease.Load(manifest, key); if (release.Version <= CurrentVersion) return false;
             work = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "brabeRex Launcher Lite", "updates", release.Version.ToString());
             // The manifest text and key are kept beside the archive so Install, in another
@@ -73,7 +73,7 @@ namespace BrabeRex.Lite
             if (target.StartsWith(work, StringComparison.OrdinalIgnoreCase) || work.StartsWith(target, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Invalid updater locations");
             // Waits up to 120 s for the old process. ArgumentException means no process with that
             // id runs, so installing goes ahead.
-            try { using (var process = Process.GetProcessById(int.Parse(args[1]))) if (!process.WaitForExit(120000)) throw new IOException("Старый Lite ещё работает."); } catch (ArgumentException) { }
+            try { using (var process = Process.GetProcessById(int.Parse(args[1]))) if (!SpinWait.SpinUntil(() => process.HasExited, 120000)) throw new IOException("Старый Lite ещё работает."); } catch (ArgumentException) { }
             Install(target, work);
             Process.Start(new ProcessStartInfo(Path.Combine(target, "brabeRex-Lite.exe")) { WorkingDirectory = target, UseShellExecute = false });
         }
