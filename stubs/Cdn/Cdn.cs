@@ -117,7 +117,7 @@ namespace BrabeRex.Lite.Stubs
             Send(stream, "HTTP/1.1 " + status + "\r\nContent-Length: 0\r\n\r\n");
         }
 
-        static string Hash(string file) { using (var sha = SHA256.Create()) using (var input = File.OpenRead(file)) return BitConverter.ToString(sha.ComputeHash(input)).Replace("-", "").ToLowerInvariant(); }
+        static string Hash(string file) { return FileInspection.HashAsync(file, CancellationToken.None).GetAwaiter().GetResult(); }
 
         static string Sign(JToken payload, string key)
         {
@@ -174,9 +174,9 @@ namespace BrabeRex.Lite.Stubs
             var packages = new JArray();
             for (int i = 0; i + 4 < specs.Length; i += 5)
             {
-                string id = specs[i], version = specs[i + 2], url = Zip(content, "addons/" + id + "-" + version + ".zip", specs[i + 3], id);
+                string id = specs[i], version = specs[i + 2], path = "addons/" + id + "-" + version + ".zip", url = Zip(content, path, specs[i + 3], id);
                 var folders = new JArray(specs[i + 4].Split(',').Select(m => new JObject { ["target_name"] = m.Split('=')[0], ["source_path"] = m.Split('=')[1] }));
-                packages.Add(new JObject { ["id"] = id, ["title"] = specs[i + 1], ["version"] = version, ["archive_url"] = url, ["archive_sha256"] = Hash(Path.Combine(content, "addons", id + "-" + version + ".zip")), ["folders"] = folders });
+                packages.Add(new JObject { ["id"] = id, ["title"] = specs[i + 1], ["version"] = version, ["archive_url"] = url, ["archive_sha256"] = Hash(Path.Combine(content, path)), ["folders"] = folders });
             }
             var catalog = new JObject { ["schema"] = 1, ["updated_at"] = DateTime.UtcNow.ToString("O"), ["packages"] = packages };
             catalog["signature"] = Sign(catalog, "addons"); catalog["signed_at"] = DateTime.UtcNow.ToString("O");

@@ -1,6 +1,5 @@
 using System.IO;
 using System.IO.Compression;
-using System.Security.Cryptography;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -19,7 +18,7 @@ namespace BrabeRex.Lite.Tests
                 foreach (var entry in entries) using (var writer = new StreamWriter(zip.CreateEntry(entry).Open())) writer.Write("-- " + entry);
             return path;
         }
-        static string Hash(string path) { using (var sha = SHA256.Create()) using (var input = File.OpenRead(path)) return System.BitConverter.ToString(sha.ComputeHash(input)).Replace("-", "").ToLowerInvariant(); }
+        static string Hash(string path) { return FileInspection.HashAsync(path, CancellationToken.None).Result; }
 
         /// <summary>
         /// A catalogue package BagKit=BagKit, BagKit_Options=Options for the given archive hash, loaded as the launcher loads it.
