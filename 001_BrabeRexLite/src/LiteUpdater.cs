@@ -50,7 +50,7 @@ namespace BrabeRex.Lite
             // The manifest text and key are kept beside the archive so Install, in another
             // process, verifies the same signed release with the same key.
             Directory.CreateDirectory(work); File.WriteAllText(FileInspection.Resolve(work, "release.json"), manifest); File.WriteAllText(FileInspection.Resolve(work, "trusted-key.xml"), key);
-            using (var download = new DownloadClient()) await download.FetchAsync(release.Url, FileInspection.Resolve(work, "package.zip"), release.Size, release.Sha256, token, n => progress("Обновление Lite: " + n + " / " + release.Size));
+            using (var download = new DownloadClient()) await download.FetchAsync(release.Url, FileInspection.Resolve(work, "package.zip"), release.Size, release.Sha256, token, n => progress("Обновление Lite — " + n + " / " + release.Size));
             var runner = FileInspection.Resolve(work, "runner"); if (!Directory.Exists(runner)) Directory.CreateDirectory(runner);
             // The update runs from this copy, so the installed files in the base folder are not in
             // use while being replaced.

@@ -64,7 +64,7 @@ namespace BrabeRex.Lite.Stubs
                         for (var request = ReadHead(tls); request != null; request = ReadHead(tls)) Answer(tls, request, content);
                     }
                 }
-                catch (Exception error) when (error is IOException || error is AuthenticationException || error is ObjectDisposedException) { }
+                catch (Exception error) when (error is IOException || error is AggregateException || error is AuthenticationException || error is ObjectDisposedException) { }
             }
         }
 
