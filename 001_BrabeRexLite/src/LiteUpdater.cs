@@ -47,8 +47,8 @@ namespace BrabeRex.Lite
             string manifest; using (var reader = new CdnReader()) manifest = await reader.ReadAsync("https://launcher.example/lite/latest.json", 64 * 1024, token);
             var release = LiteRelease.Load(manifest, key); if (release.Version <= CurrentVersion) return false;
             work = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "brabeRex Launcher Lite", "updates", release.Version.ToString());
-            // The manifest text and key are kept beside the archive so Install, in another
-            // process, verifies the same signed release with the same key.
+            // The manifest text and key are kept beside the archive; Install, in another process,
+            // verifies the same signed release with the key installed in the target folder.
             Directory.CreateDirectory(work); File.WriteAllText(FileInspection.Resolve(work, "release.json"), manifest); File.WriteAllText(FileInspection.Resolve(work, "trusted-key.xml"), key);
             using (var download = new DownloadClient()) await download.FetchAsync(release.Url, FileInspection.Resolve(work, "package.zip"), release.Size, release.Sha256, token, n => progress("Обновление Lite — " + n + " / " + release.Size));
             var runner = FileInspection.Resolve(work, "runner"); if (!Directory.Exists(runner)) Directory.CreateDirectory(runner);
@@ -79,7 +79,7 @@ namespace BrabeRex.Lite
         }
         public static void Install(string target, string work)
         {
-            var release = LiteRelease.Load(File.ReadAllText(FileInspection.Resolve(work, "release.json")), File.ReadAllText(FileInspection.Resolve(work, "trusted-key.xml")));
+            var release = LiteRelease.Load(File.ReadAllText(FileInspection.Resolve(work, "release.json")), File.ReadAllText(FileInspection.Resolve(target, "keys/manifest.xml")));
             // The archive is checked again against the signed size and hash, since it sits on disk
             // between download and install.
             if (release.Version <= CurrentVersion) throw new InvalidDataException("Обновление не новее установленной версии Lite."); var archive = FileInspection.Resolve(work, "package.zip"); if (new FileInfo(archive).Length != release.Size || FileInspection.HashAsync(archive, CancellationToken.None).GetAwaiter().GetResult() != release.Sha256) throw new InvalidDataException("Update archive damaged");

@@ -46,7 +46,7 @@ namespace BrabeRex.Lite
             var value = Text(token);
             // Only lowercase hex of exactly 64 characters passes, so hashes compare with plain
             // string equality.
-            if (!Regex.IsMatch(value, "^[a-f0-9]{64}$"))
+            if (!Regex.IsMatch(value, "^[a-f0-9]{64}\\z"))
                 throw new InvalidDataException("Invalid SHA256");
             return value;
         }

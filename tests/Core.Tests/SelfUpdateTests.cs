@@ -35,21 +35,23 @@ namespace BrabeRex.Lite.Tests
             Cdn.PublishLite(cdn.Content, Build("release 1.0.9"), "1.0.9");
             Assert.True(await Prepare());
             Assert.True(File.Exists(Path.Combine(Work("1.0.9"), "runner", "brabeRex-Lite.exe")));
-            var target = Support.Temp(); Support.Write(target, "Core.dll", "old core"); Support.Write(target, "settings-kept.txt", "kept");
+            var target = Support.Temp(); Support.Write(target, "Core.dll", "old core"); Support.Write(target, "settings-kept.txt", "kept"); Support.Write(target, "keys/manifest.xml", Support.Key("manifest"));
             LiteUpdater.Install(target, Work("1.0.9"));
             Assert.Equal("release 1.0.9", File.ReadAllText(Path.Combine(target, "release-note.txt"))); Assert.Equal("kept", File.ReadAllText(Path.Combine(target, "settings-kept.txt")));
             Assert.Equal(File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Core.dll")), File.ReadAllBytes(Path.Combine(target, "Core.dll")));
         }
 
         [Fact]
-        public async Task ADamagedPackageAndAReleaseNotNewerAreRefused()
+        public async Task AReleaseNotSignedWithTheInstalledKeyADamagedPackageAndAReleaseNotNewerAreRefused()
         {
             Cdn.PublishLite(cdn.Content, Build("release 1.0.8"), "1.0.8");
             Assert.True(await Prepare());
+            var other = Support.Temp(); Support.Write(other, "keys/manifest.xml", Support.Key("addons"));
+            Assert.Equal("RSA signature mismatch", Assert.Throws<InvalidDataException>(() => LiteUpdater.Install(other, Work("1.0.8"))).Message);
             using (var zip = ZipFile.Open(Path.Combine(Work("1.0.8"), "package.zip"), ZipArchiveMode.Update)) zip.GetEntry("release-note.txt").Delete();
-            var target = Support.Temp();
+            var target = Support.Temp(); Support.Write(target, "keys/manifest.xml", Support.Key("manifest"));
             Assert.Equal("Update archive damaged", Assert.Throws<InvalidDataException>(() => LiteUpdater.Install(target, Work("1.0.8"))).Message);
-            Assert.Empty(Directory.GetFileSystemEntries(target));
+            Assert.Single(Directory.GetFileSystemEntries(target));
             Cdn.PublishLite(cdn.Content, Build("release 1.0.1"), LiteUpdater.CurrentVersion.ToString());
             Assert.False(await Prepare());
         }
