@@ -47,9 +47,9 @@ namespace BrabeRex.Lite
             string manifest; using (var reader = new CdnReader()) manifest = await reader.ReadAsync("https://launcher.example/lite/latest.json", 64 * 1024, token);
             var release = LiteRelease.Load(manifest, key); if (release.Version <= CurrentVersion) return false;
             work = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "brabeRex Launcher Lite", "updates", release.Version.ToString());
-            // The manifest text and key are kept beside the archive; Install, in another process,
-            // verifies the same signed release with the key installed in the target folder.
-            Directory.CreateDirectory(work); File.WriteAllText(FileInspection.Resolve(work, "release.json"), manifest); File.WriteAllText(FileInspection.Resolve(work, "trusted-key.xml"), key);
+            // The manifest text is kept beside the archive; Install, in another process, verifies
+            // the same signed release with the key installed in the target folder.
+            Directory.CreateDirectory(work); File.WriteAllText(FileInspection.Resolve(work, "release.json"), manifest);
             using (var download = new DownloadClient()) await download.FetchAsync(release.Url, FileInspection.Resolve(work, "package.zip"), release.Size, release.Sha256, token, n => progress("Обновление Lite — " + n + " / " + release.Size));
             var runner = FileInspection.Resolve(work, "runner"); if (!Directory.Exists(runner)) Directory.CreateDirectory(runner);
             // The update runs from this copy, so the installed files in the base folder are not in
