@@ -21,7 +21,7 @@ namespace BrabeRex.Lite.Tests
             while (!File.Exists(Path.Combine(folder, "BrabeRexLite.slnx"))) folder = Path.GetDirectoryName(folder.TrimEnd(Path.DirectorySeparatorChar));
             return Path.Combine(new[] { folder }.Concat(parts).ToArray());
         }
-        public static string Key(string name) { return File.ReadAllText(Repo("002_BrabeRexLite", "keys", name + ".xml")); }
+        public static string Key(string name) { return File.ReadAllText(Repo("BrabeRexLite", "keys", name + ".xml")); }
         public static string Hash(string text) { using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(text))).Replace("-", "").ToLowerInvariant(); }
     }
 
