@@ -49,7 +49,7 @@ namespace BrabeRex.Lite {
                         // The high 16 bits of the external attributes hold Unix mode bits. Only an
                         // unset type, a regular file (0x8000) or a directory (0x4000) is allowed,
                         // which rules out symlinks and devices.
-                        int type=(entry.ExternalAttributes>>16)&unchecked((int)0xF000);
+                        int type=(entry.ExternalAttributes>>16)&0xF000;
                         if((type != 0 && type != 0x8000 && type != 0x4000) || ((entry.ExternalAttributes & 0x400) != 0 || (directory && entry.Length!=0)))throw new InvalidDataException("Unsafe ZIP entry");
                         // A directory entry may repeat a logical path only if that path was
                         // already seen as a directory. Any other repeat, compared

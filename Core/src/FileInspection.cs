@@ -11,11 +11,11 @@ namespace BrabeRex.Lite
         public static string Resolve(string root, string relative)
         {
             Rules.Relative(relative);
-            var base0 = Path.GetFullPath(root);
-            var target = Path.GetFullPath(Path.Combine(base0, relative.Replace('/', Path.DirectorySeparatorChar)));
+            var fullRoot = Path.GetFullPath(root);
+            var target = Path.GetFullPath(Path.Combine(fullRoot, relative.Replace('/', Path.DirectorySeparatorChar)));
             // The trailing separator stops a sibling such as "C:\Game2" passing as inside
             // "C:\Game".
-            if (!target.StartsWith(base0.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Path outside client");
+            if (!target.StartsWith(fullRoot.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Path outside client");
             // Paths of 248 characters or more are refused.
             if (target.Length >= 248) throw new InvalidDataException("Слишком длинный путь для Windows 7 (" + target.Length + " символов): " + relative);
             // Every ancestor up to the drive root is checked, so a junction anywhere on the path
